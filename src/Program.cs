@@ -1,0 +1,4 @@
+var builder = Host.CreateApplicationBuilder(args);
+builder.Services.AddWindowsService();
+builder.Services.AddHostedService<Worker>();
+builder.Build().Run();
