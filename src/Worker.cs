@@ -69,6 +69,7 @@ public class Worker : BackgroundService
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         Log("ExecuteAsync started");
+        using var stopListenerOnCancel = stoppingToken.Register(() => _httpListener.Stop());
 
         while (!stoppingToken.IsCancellationRequested)
         {
