@@ -13,12 +13,13 @@ public class ManagementObjectSearcher : IDisposable
     public IEnumerable<ManagementObject> Get()
     {
         Match match = Regex.Match(_query, @"WHERE\s+ProcessId\s*=\s*(\d+)", RegexOptions.IgnoreCase);
-        if (!match.Success || !File.Exists($"/proc/{match.Groups[1].Value}/cmdline"))
+        string cmdlinePath = $"/proc/{match.Groups[1].Value}/cmdline";
+        if (!match.Success || !File.Exists(cmdlinePath))
         {
             yield break;
         }
 
-        string commandLine = File.ReadAllText($"/proc/{match.Groups[1].Value}/cmdline").TrimEnd('\0').Replace('\0', ' ');
+        string commandLine = File.ReadAllText(cmdlinePath).TrimEnd('\0').Replace('\0', ' ');
         yield return new ManagementObject(new Dictionary<string, object?> { ["CommandLine"] = commandLine });
     }
 
