@@ -432,8 +432,8 @@ public class Worker : BackgroundService
                         if (item.TryGetProperty("name", out JsonElement nameElem) &&
                             item.TryGetProperty("value", out JsonElement valueElem))
                         {
-                            string name = nameElem.GetString() ?? "";
-                            string val = valueElem.GetString() ?? "";
+                            string name = (nameElem.GetString() ?? "").ReplaceLineEndings(" ");
+                            string val = (valueElem.GetString() ?? "").ReplaceLineEndings(" ");
 
                             if (val.Contains(' ') || string.IsNullOrEmpty(val))
                             {
@@ -508,18 +508,18 @@ public class Worker : BackgroundService
                     string activeText = isEnabled ? trimmed : trimmed.TrimStart('#').Trim();
 
                     string description = "";
-                    int commentIdx = activeText.IndexOf('#');
+                    int commentIdx = Regex.Match(activeText, $"^(?:{PythonStringPattern}|[^#\"'])*#").Length - 1;
                     if (commentIdx != -1)
                     {
                         description = activeText.Substring(commentIdx + 1).Trim();
                         activeText = activeText.Substring(0, commentIdx).Trim();
                     }
 
-                    var matches = Regex.Matches(activeText, "\"([^\"]*)\"|'([^']*)'");
+                    var matches = Regex.Matches(activeText, PythonStringPattern);
                     var strings = new List<string>();
                     foreach (Match m in matches)
                     {
-                        string extracted = m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value;
+                        string extracted = UnescapePythonString(m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value);
                         strings.Add(extracted);
                     }
 
@@ -590,10 +590,10 @@ public class Worker : BackgroundService
                 item.TryGetProperty("enabled", out JsonElement enabledElem) &&
                 item.TryGetProperty("description", out JsonElement descElem))
             {
-                string name = nameElem.GetString() ?? "";
-                string val = valElem.GetString() ?? "";
+                string name = EscapePythonString(nameElem.GetString() ?? "");
+                string val = EscapePythonString(valElem.GetString() ?? "");
                 bool isEnabled = enabledElem.GetBoolean();
-                string comment = descElem.GetString() ?? "";
+                string comment = (descElem.GetString() ?? "").ReplaceLineEndings(" ");
 
                 string prefix = isEnabled ? "        " : "#        ";
                 string suffix = string.IsNullOrEmpty(comment) ? "" : $"             # {comment}";
@@ -611,6 +611,19 @@ public class Worker : BackgroundService
             string newScript = originalText.Substring(0, startIndex) + sb.ToString() + "\n" + originalText.Substring(endIndex);
             await File.WriteAllTextAsync(filePath, newScript);
         }
+    }
+
+    // A quoted Python string literal; groups 1 and 2 hold the text of a double- or single-quoted one.
+    private const string PythonStringPattern = @"""((?:\\.|[^""\\])*)""|'((?:\\.|[^'\\])*)'";
+
+    private static string EscapePythonString(string text)
+    {
+        return text.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n").Replace("\r", "\\r");
+    }
+
+    private static string UnescapePythonString(string text)
+    {
+        return Regex.Replace(text, @"\\([\\""'nr])", m => m.Groups[1].Value switch { "n" => "\n", "r" => "\r", var c => c });
     }
 
     private async Task SendJsonResponseAsync(HttpListenerResponse response, object data, int statusCode = 200)

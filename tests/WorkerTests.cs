@@ -93,10 +93,11 @@ public class WorkerTests : IAsyncLifetime
     public async Task SavesServerSettingsAndStartupArgs()
     {
         const string body = """
-            {"settings":[{"name":"server.hostname","value":"My Server"},{"name":"server.description","value":""},{"name":"server.maxplayers","value":"10"}],
+            {"settings":[{"name":"server.hostname","value":"My\nServer"},{"name":"server.description","value":""},{"name":"server.maxplayers","value":"10"}],
              "startup_args":[{"name":"+server.identity","value":"RustServerOne","enabled":true,"description":""},
                              {"name":"+server.levelurl","value":"https://example.com/my.map","enabled":true,"description":"My map"},
-                             {"name":"+server.seed","value":"1","enabled":false,"description":""}]}
+                             {"name":"+server.seed","value":"1","enabled":false,"description":""},
+                             {"name":"+server.hostname","value":"Server \"One\" #1 EU\\NA","enabled":true,"description":"Shown\nname"}]}
             """;
         Assert.Equal(HttpStatusCode.OK, (await PostAsync("Save_Server_Settings", body)).Status);
         string cfg = File.ReadAllText(Path.Combine(BaseDir, "Server_Data", "server", "RustServerOne", "cfg", "server.cfg"));
@@ -105,13 +106,17 @@ public class WorkerTests : IAsyncLifetime
         Assert.Contains("#        \"+server.seed\", \"1\",\n", startupArgs);
         Assert.DoesNotContain("12345", startupArgs);
         Assert.Contains("    uses_levelurl =", startupArgs);
+        using var python = Process.Start(new ProcessStartInfo("python", ["-c", "import ServerStartupArgs; print(ServerStartupArgs.get_startup_args()[-1])"]) { WorkingDirectory = BaseDir, RedirectStandardOutput = true })!;
+        Assert.Equal("Server \"One\" #1 EU\\NA", python.StandardOutput.ReadToEnd().TrimEnd());
 
         var json = (await PostAsync("Server_Settings", "")).Json;
         Assert.Equal("My Server", json.GetProperty("settings")[0].GetProperty("value").GetString());
         var args = json.GetProperty("startup_args").EnumerateArray().ToList();
-        Assert.Equal(3, args.Count);
+        Assert.Equal(4, args.Count);
         Assert.Equal("My map", args[1].GetProperty("description").GetString());
         Assert.False(args[2].GetProperty("enabled").GetBoolean());
+        Assert.Equal("Server \"One\" #1 EU\\NA", args[3].GetProperty("value").GetString());
+        Assert.Equal("Shown name", args[3].GetProperty("description").GetString());
         Assert.Equal("url", json.GetProperty("startup_metadata").GetProperty("map_mode").GetString());
 
         Assert.Equal(HttpStatusCode.BadRequest, (await PostAsync("Save_Server_Settings", "")).Status);
