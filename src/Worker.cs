@@ -611,6 +611,10 @@ public class Worker : BackgroundService
             string newScript = originalText.Substring(0, startIndex) + sb.ToString() + "\n" + originalText.Substring(endIndex);
             await File.WriteAllTextAsync(filePath, newScript);
         }
+        else
+        {
+            throw new InvalidDataException($"Args block markers not found in {filePath}");
+        }
     }
 
     // A quoted Python string literal; groups 1 and 2 hold the text of a double- or single-quoted one.
