@@ -49,7 +49,7 @@ public class Worker : BackgroundService
     public Worker()
     {
         _httpListener = new HttpListener();
-        _httpListener.Prefixes.Add("http://+:28016/");
+        _httpListener.Prefixes.Add($"http://+:{Port}/");
         _logFile = Path.Combine(AppContext.BaseDirectory, "RustServiceDebug.log");
 
         _baseDir = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, ".."));
@@ -84,7 +84,7 @@ public class Worker : BackgroundService
                 }
 
                 _httpListener.Start();
-                Log("HttpListener started on http://+:28016/");
+                Log($"HttpListener started on http://+:{Port}/");
 
                 while (!stoppingToken.IsCancellationRequested)
                 {
